@@ -43,14 +43,14 @@ namespace TeamsUpdated
                     ring = "production-windows-x64";
                     //Format of successful URL: https://staticsint.teams.cdn.office.net/production-windows-x64/1.8.00.<build-number>/Teams_windows_x64.<exe/msi/msix>
                     versionPrefix = "1.8.00.";
-                    buildFile = ConfigUtil.DataPath + @"\" + platform + ".txt";
+                    buildFile = Path.Combine(ConfigUtil.DataPath, platform + ".txt");
                     fileNames = new[] { "Teams_windows_x64.exe", "Teams_windows_x64.msi", "Teams_windows_x64.msix" };
                     break;
 
                 case "win-x86":
                     ring = "production-windows";
                     versionPrefix = "1.8.00.";
-                    buildFile = ConfigUtil.DataPath + @"\" + platform + ".txt";
+                    buildFile = Path.Combine(ConfigUtil.DataPath, platform + ".txt");
                     fileNames = new[] { "Teams_windows.exe", "Teams_windows.msi", "Teams_windows.msix" };
                     break;
 

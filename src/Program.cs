@@ -26,7 +26,7 @@ internal class Program
         LogUtil.Init(
             ConfigUtil.ConsoleLog,
             ConfigUtil.FileLog,
-            ConfigUtil.DataPath + "\\log.txt",
+            Path.Combine(ConfigUtil.DataPath, "log.txt"),
             ConfigUtil.ConsoleLogLevel,
             ConfigUtil.FileLogLevel
             );
@@ -61,11 +61,11 @@ internal class Program
 
         switch (ConfigUtil.Platform)
         {
-            case "win_arm64":
+            case "win-arm64":
                 LogUtil.Warn("WARNING: Windows arm systems are untested with this script. Take caution.");
                 await Task.Delay(TimeSpan.FromSeconds(3));
                 break;
-            case "osx_x64_osx_arm64":
+            case "osx-x64 + osx-arm64":
                 LogUtil.Warn("WARNING: This script was not made to work with osx. This will very likely break.");
                 await Task.Delay(TimeSpan.FromSeconds(3));
                 break;
@@ -84,7 +84,7 @@ internal class Program
             Directory.CreateDirectory(ConfigUtil.DataPath);
         }
 
-        if (File.Exists($"{ConfigUtil.DataPath}\\{MANUAL_INTERVENTION_FILE_NAME}"))
+        if (File.Exists(Path.Combine(ConfigUtil.DataPath, MANUAL_INTERVENTION_FILE_NAME)))
         {
             Console.WriteLine($"Last manual intervention message was never deleted. Please resolve the issue and delete the manual intervention file before running again.");
             await Task.Delay(TimeSpan.FromSeconds(5));

@@ -15,7 +15,7 @@ namespace TeamsUpdated
     {
         public static bool Check(BuildInfo info)
         {
-            var prevData = ConfigUtil.DataPath + "\\data.json";
+            var prevData = Path.Combine(ConfigUtil.DataPath, "data.json");
 
             if (!File.Exists(prevData))
                 return true;
@@ -185,7 +185,7 @@ namespace TeamsUpdated
 
             LogUtil.Info($"Uninstall complete!");
 
-            var prevData = ConfigUtil.DataPath + "\\data.json";
+            var prevData = Path.Combine(ConfigUtil.DataPath, "data.json");
 
             var urls = File.Exists(prevData) ? JsonConvert.DeserializeObject<List<string>>(await File.ReadAllTextAsync(prevData)) : new List<string>();
 

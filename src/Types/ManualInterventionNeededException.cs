@@ -21,7 +21,7 @@ internal class ManualInterventionNeededException : Exception
         : base(message)
     {
         // write manual intervention needed message to a file.
-        File.WriteAllText(ConfigUtil.DataPath + "\\MANUAL INTERVENTION NEEDED.txt",
+        File.WriteAllText(Path.Combine(ConfigUtil.DataPath, "MANUAL INTERVENTION NEEDED.txt"),
             "MANUAL INTERVENTION IS NEEDED\n" + message);
 
         // log it
