@@ -397,12 +397,11 @@ namespace TeamsUpdated
 
                 LogUtil.Verbose("Got a response from the URL.");
                 // With no Last-Modified header, an empty string is parsed and throws a
-                // FormatException, which is handled by the caller's retry loop. AdjustToUniversal
-                // leaves Published in UTC.
+                // FormatException, which is handled by the caller's retry loop.
                 DateTime publishedDate = DateTime.Parse(headResponse.Content.Headers.LastModified?.ToString() ?? "", null,
                     System.Globalization.DateTimeStyles.AdjustToUniversal);
                 TimeZoneInfo etZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
-                var _ = TimeZoneInfo.ConvertTimeFromUtc(publishedDate, etZone);
+                publishedDate = TimeZoneInfo.ConvertTimeFromUtc(publishedDate, etZone);
 
                 // Try get enough useful information
                 return new BuildInfo
