@@ -39,7 +39,7 @@ internal static class Harness
         return Directory.CreateDirectory(ConfigUtil.DataPath).FullName;
     }
 
-    public static object Smtp(int? port = null) => new
+    public static object Smtp(int? port = null, string hostMachine = "test-host") => new
     {
         Host = "127.0.0.1",
         Port = port ?? int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT")!),
@@ -47,14 +47,14 @@ internal static class Harness
         Email = "checks@localhost",
         Password = "",
         Recipients = new[] { "admin@localhost" },
-        HostMachine = "test-host"
+        HostMachine = hostMachine
     };
 
     /// <summary>What the SMTP server has printed, once it holds the text looked for (or after 10 s).</summary>
     public static string SmtpLog(string lookedFor)
     {
         var path = Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE")!, "smtp.log");
-        var log = "";
+        var log = File.ReadAllText(path);
         for (var i = 0; i < 100 && !log.Contains(lookedFor); i++, Thread.Sleep(100))
             log = File.ReadAllText(path);
         return log;

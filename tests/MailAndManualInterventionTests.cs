@@ -13,14 +13,14 @@ public class MailAndManualInterventionTests
     public void TestEmailStart_DeliversOneMailToTheSmtpServer()
     {
         var folder = Harness.NewFolder();
-        var before = Harness.SmtpLog("").Split("MESSAGE FOLLOWS").Length;
+        var hostMachine = $"host-{Random.Shared.Next(100000)}";
+        var subject = $"Subject: Teams update checks on {hostMachine}: test e-mail\n";
 
-        var output = Harness.Run(folder, "--config", Harness.WriteConfig(folder, new { Smtp = Harness.Smtp() }), "--test-email");
+        var output = Harness.Run(folder, "--config", Harness.WriteConfig(folder, new { Smtp = Harness.Smtp(hostMachine: hostMachine) }), "--test-email");
 
         Assert.Contains("Test email sent successfully!", output);
-        var log = Harness.SmtpLog("Subject: Teams update checks on test-host: test e-mail");
-        Assert.Contains("To: admin@localhost", log);
-        Assert.Equal(before + 1, log.Split("MESSAGE FOLLOWS").Length);
+        var log = Harness.SmtpLog(subject);
+        Assert.Single(log.Split("MESSAGE FOLLOWS").Where(message => message.Contains(subject) && message.Contains("To: admin@localhost")));
     }
 
     [Fact]
