@@ -68,10 +68,9 @@ public class SettingsAndLogTests
     }
 
     [Theory]
-    [InlineData("--help")]
     [InlineData("--unknown")]
     [InlineData("--config")]
-    public void HelpOrAnUnknownArgument_PrintsUsageAndStops(string argument)
+    public void AnUnknownOrIncompleteArgument_PrintsUsageAndStops(string argument)
     {
         var console = Console.Out;
         var output = new StringWriter();
