@@ -10,7 +10,7 @@ namespace TeamsUpdated.Utils;
 /// <summary>
 ///     Holds the settings: the command line names the config file and the test-email switch, and
 ///     the config file (config.json beside the program unless named) holds the rest, under the
-///     names of these properties. A key left out of the file takes the default given here.
+///     names of these properties. A key left out of the file takes the default that LoadConfig gives it.
 /// </summary>
 internal static class ConfigUtil
 {
@@ -25,13 +25,13 @@ internal static class ConfigUtil
 
     private static string _configPath = DefaultConfigPath;
 
-    public static string Platform { get; private set; } = "win-x64";
+    public static string Platform { get; private set; } = "";
 
     public static bool IsClassic { get; private set; }
 
     public static bool IsExperimental { get; private set; }
 
-    public static string DataPath { get; private set; } = "data";
+    public static string DataPath { get; private set; } = "";
 
     public static List<string> AvoidRings { get; private set; } = [];
 
@@ -41,17 +41,17 @@ internal static class ConfigUtil
 
     public static List<string>? OnlyEnvironments { get; private set; }
 
-    public static bool ConsoleLog { get; private set; } = true;
+    public static bool ConsoleLog { get; private set; }
 
-    public static bool FileLog { get; private set; } = true;
+    public static bool FileLog { get; private set; }
 
-    public static LogLevel ConsoleLogLevel { get; private set; } = LogLevel.Info;
+    public static LogLevel ConsoleLogLevel { get; private set; }
 
-    public static LogLevel FileLogLevel { get; private set; } = LogLevel.Verbose;
+    public static LogLevel FileLogLevel { get; private set; }
 
     public static bool Loop { get; private set; }
 
-    public static double MinutesInterval { get; private set; } = 60;
+    public static double MinutesInterval { get; private set; }
 
     public static string? TenantId { get; private set; }
 
