@@ -26,8 +26,10 @@ CA_KEY, CA_CERT = os.path.join(STATE, "ca.key"), os.path.join(STATE, "ca.pem")
 contexts, contexts_lock = {}, threading.Lock()
 
 
-def openssl(*args):
-    subprocess.run(["openssl", *args], check=True, capture_output=True)
+def make_certificate(key, cert, subject, *options):
+    """A new EC key and a certificate for it, valid two days: self-signed, or signed as the options say."""
+    subprocess.run(["openssl", "req", "-x509", "-new", "-nodes", "-newkey", "ec", "-pkeyopt", "ec_paramgen_curve:prime256v1",
+                    "-keyout", key, "-out", cert, "-days", "2", "-subj", subject, *options], check=True, capture_output=True)
 
 
 def context_for(host):
@@ -35,9 +37,7 @@ def context_for(host):
     with contexts_lock:
         if host not in contexts:
             key, cert = os.path.join(STATE, host + ".key"), os.path.join(STATE, host + ".pem")
-            openssl("req", "-x509", "-new", "-nodes", "-newkey", "ec", "-pkeyopt", "ec_paramgen_curve:prime256v1",
-                    "-keyout", key, "-out", cert, "-days", "2", "-subj", "/CN=" + host,
-                    "-addext", "subjectAltName=DNS:" + host, "-CA", CA_CERT, "-CAkey", CA_KEY)
+            make_certificate(key, cert, "/CN=" + host, "-addext", "subjectAltName=DNS:" + host, "-CA", CA_CERT, "-CAkey", CA_KEY)
             context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
             context.load_cert_chain(cert, key)
             contexts[host] = context
@@ -96,9 +96,8 @@ class Handler(BaseHTTPRequestHandler):
 
 
 os.makedirs(STATE, exist_ok=True)
-openssl("req", "-x509", "-new", "-nodes", "-newkey", "ec", "-pkeyopt", "ec_paramgen_curve:prime256v1",
-        "-keyout", CA_KEY, "-out", CA_CERT + ".new", "-days", "2", "-subj", "/CN=Teams stand-in CA",
-        "-addext", "basicConstraints=critical,CA:TRUE", "-addext", "keyUsage=critical,keyCertSign,cRLSign")
+make_certificate(CA_KEY, CA_CERT + ".new", "/CN=Teams stand-in CA",
+                 "-addext", "basicConstraints=critical,CA:TRUE", "-addext", "keyUsage=critical,keyCertSign,cRLSign")
 server = ThreadingHTTPServer(("127.0.0.1", PORT), Handler)
 os.replace(CA_CERT + ".new", CA_CERT)  # ca.pem appears once the proxy listens
 server.serve_forever()
