@@ -93,21 +93,13 @@ public class CheckAndUpdateTests
         Assert.Equal([StaticsInt + "1.8.00.1523/Teams_windows_x64.exe"], builds.Select(build => build.Url));
         Assert.Equal("1523", File.ReadAllText(buildFile));
 
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+        var output = await Harness.CaptureConsole(() =>
         {
             LogUtil.Init(true, false, buildFile, LogLevel.Debug, LogLevel.Debug);
-            await DownloadUrl.GetExperimental("win-x64");
-        }
-        finally
-        {
-            Console.SetOut(console);
-            LogUtil.Init(true, false, buildFile, LogLevel.Info, LogLevel.Info);
-        }
+            return DownloadUrl.GetExperimental("win-x64");
+        });
 
-        Assert.Contains($"Read startBuild=1523 from {buildFile}", output.ToString());
+        Assert.Contains($"Read startBuild=1523 from {buildFile}", output);
     }
 
     [Fact]

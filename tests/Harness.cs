@@ -60,6 +60,25 @@ internal static class Harness
         return log;
     }
 
+    /// <summary>What the action prints to the console; after it the log goes to the console from Info up.</summary>
+    public static async Task<string> CaptureConsole(Func<Task> action)
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            await action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+            LogUtil.Init(true, false, "log.txt", LogLevel.Info, LogLevel.Info);
+        }
+
+        return output.ToString();
+    }
+
     /// <summary>Starts the program in the folder; its output gathers in the builder.</summary>
     public static Process Start(string folder, StringBuilder output, params string[] args)
     {

@@ -70,31 +70,23 @@ public class SettingsAndLogTests
     [Theory]
     [InlineData("--unknown")]
     [InlineData("--config")]
-    public void AnUnknownOrIncompleteArgument_PrintsUsageAndStops(string argument)
+    public async Task AnUnknownOrIncompleteArgument_PrintsUsageAndStops(string argument)
     {
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+        var output = await Harness.CaptureConsole(() =>
         {
             Assert.False(ConfigUtil.LoadFromArgs([argument]));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+            return Task.CompletedTask;
+        });
 
-        Assert.Contains("Usage:", output.ToString());
+        Assert.Contains("Usage:", output);
     }
 
     [Fact]
-    public void LogLevels_FilterTheConsoleAndTheFileEachOnItsOwn()
+    public async Task LogLevels_FilterTheConsoleAndTheFileEachOnItsOwn()
     {
         var file = Path.Combine(Harness.NewFolder(), "logs", "log.txt");
-        var console = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try
+
+        var output = await Harness.CaptureConsole(() =>
         {
             LogUtil.Init(true, true, file, LogLevel.Warn, LogLevel.Debug);
             LogUtil.Verbose("verbose entry");
@@ -102,14 +94,10 @@ public class SettingsAndLogTests
             LogUtil.Critical("critical entry");
             LogUtil.Init(false, true, file, LogLevel.Verbose, LogLevel.Error);
             LogUtil.Warn("warning entry");
-        }
-        finally
-        {
-            Console.SetOut(console);
-            LogUtil.Init(true, false, file, LogLevel.Info, LogLevel.Info);
-        }
+            return Task.CompletedTask;
+        });
 
-        Assert.Equal(["critical entry"], Messages(output.ToString()));
+        Assert.Equal(["critical entry"], Messages(output));
         Assert.Equal(["debug entry", "critical entry"], Messages(File.ReadAllText(file)));
     }
 
