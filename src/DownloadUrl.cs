@@ -257,6 +257,7 @@ namespace TeamsUpdated
             {
                 try
                 {
+                    results.Clear();
                     LogUtil.Verbose("Attempting get from " + configUrl);
 
                     using var response = await Client.GetAsync(configUrl);
@@ -388,7 +389,7 @@ namespace TeamsUpdated
             using (headRequest)
             {
 
-                var headResponse = await Client.SendAsync(headRequest);
+                using var headResponse = await Client.SendAsync(headRequest);
                 if (!headResponse.IsSuccessStatusCode)
                 {
                     LogUtil.Verbose("URL check failed with " + headResponse.StatusCode + ".");

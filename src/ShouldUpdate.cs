@@ -65,7 +65,7 @@ namespace TeamsUpdated
 
             LogUtil.Info($"Installing {filePath}...");
 
-            var process = downladedFileExtension switch
+            using var process = downladedFileExtension switch
             {
                 "exe" => new Process
                 {
@@ -297,9 +297,9 @@ namespace TeamsUpdated
             using var process = new Process { StartInfo = info };
             process.Start();
 
-            // Read all output now, to avoid deadlock
-            string stdOutput = process.StandardOutput.ReadToEnd();
-            string stdError = process.StandardError.ReadToEnd();
+            // Read both outputs in the background, so a full pipe can't block the wait below
+            var stdOutputTask = process.StandardOutput.ReadToEndAsync();
+            var stdErrorTask = process.StandardError.ReadToEndAsync();
 
             // Wait up to 3 minutes
             if (!process.WaitForExit(180000))
@@ -307,6 +307,9 @@ namespace TeamsUpdated
                 // If it didn't exit within 3 minutes, throw exception
                 throw new ManualInterventionNeededException($"{packageName} has not finished uninstalling after 3 minutes!");
             }
+
+            string stdOutput = stdOutputTask.Result;
+            string stdError = stdErrorTask.Result;
 
             LogUtil.Verbose("STANDARD OUTPUT");
             LogUtil.Verbose(stdOutput);
