@@ -19,7 +19,7 @@ namespace TeamsUpdated
 
 
         //This method is old. It always downloads the latest build, but is the last build that looks like it's still available.
-        public static async Task<List<TeamsUpdated.Types.BuildInfo>> GetExperimental(
+        public static async Task<List<BuildInfo>> GetExperimental(
             string platform)
         {
             //Variables
@@ -101,7 +101,7 @@ namespace TeamsUpdated
                         if (resp.IsSuccessStatusCode)
                         {
                             //Save the found build so the next run starts from it
-                            await File.WriteAllTextAsync(buildFile, (buildStr));
+                            await File.WriteAllTextAsync(buildFile, buildStr);
                             LogUtil.Info($"Found valid build: {buildStr} at {url}");
                             string modifiedDate = resp.Content.Headers.LastModified?.ToString();
                             DateTime publishedDateValue = DateTime.UtcNow;
@@ -267,7 +267,7 @@ namespace TeamsUpdated
                     dynamic json = JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync());
                     if (json == null)
                     {
-                        throw new System.Exception("Null response from:\n" + configUrl);
+                        throw new Exception("Null response from:\n" + configUrl);
                     }
 
                     builds = json.BuildSettings;
@@ -385,8 +385,7 @@ namespace TeamsUpdated
             string finalUrl = $"{staticsUrl}/{filePath}/{buildVersion}/{fileName}";
 
             // A HEAD request checks that the file exists without downloading the installer.
-            var headRequest = new HttpRequestMessage(HttpMethod.Head, finalUrl);
-            using (headRequest)
+            using (var headRequest = new HttpRequestMessage(HttpMethod.Head, finalUrl))
             {
 
                 using var headResponse = await Client.SendAsync(headRequest);
