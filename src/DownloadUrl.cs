@@ -246,14 +246,14 @@ namespace TeamsUpdated
             }
 
 
-            int maxAttempts = 0;
+            int attempts = 0;
             dynamic builds = null;
 
 
             // A successful parse always returns from inside the loop. Every caught exception
             // increments the counter and tries again right away with no delay, so at most 11
             // requests are made.
-            while (maxAttempts <= 10) // try up to 11 times
+            while (attempts <= 10) // try up to 11 times
             {
                 try
                 {
@@ -359,7 +359,7 @@ namespace TeamsUpdated
                 catch (TaskCanceledException)
                 {
                     LogUtil.Verbose("Attempting to get url from config route failed due to time out. Trying again.");
-                    maxAttempts++;
+                    attempts++;
                     continue;
                 }
 
@@ -369,7 +369,7 @@ namespace TeamsUpdated
                     LogUtil.Error($"\tError string: {e}");
                     LogUtil.Error($"\tConfig URL: {configUrl}");
                     LogUtil.Error($"\tBuilds response data: {builds}");
-                    maxAttempts++;
+                    attempts++;
                 }
             }
 
