@@ -22,7 +22,7 @@ trap 'kill $smtp $proxy 2>/dev/null || true' EXIT
 
 for _ in $(seq 100); do
   [ -s "$STUB_STATE/ca.pem" ] && (echo > "/dev/tcp/127.0.0.1/$SMTP_PORT") 2>/dev/null && break
-  kill -0 $smtp $proxy 2>/dev/null || { echo "a stand-in failed to start; see $STUB_STATE" >&2; exit 1; }
+  { kill -0 $smtp && kill -0 $proxy; } 2>/dev/null || { echo "a stand-in failed to start; see $STUB_STATE" >&2; exit 1; }
   sleep 0.1
 done
 
