@@ -95,7 +95,7 @@ public class CheckAndUpdateTests
 
         var output = await Harness.CaptureConsole(() =>
         {
-            LogUtil.Init(true, false, buildFile, LogLevel.Debug, LogLevel.Debug);
+            LogUtil.Init(true, false, "log.txt", LogLevel.Debug, LogLevel.Debug);
             return DownloadUrl.GetExperimental("win-x64");
         });
 
